@@ -12,6 +12,7 @@ namespace ChestTerminal
         Tools,
         Trophies,
         Fish,
-        Misc
+        Misc,
+        Magic
     }
 }
