@@ -465,7 +465,7 @@ namespace Example
         private static string Control(GUIControl c)
         {
             if (c.Kind == "TextField") return "{" + c.Text + "}";
-            if (c.Kind != "Button") return Plain(c.Text);
+            if (c.Kind != "Button") return c.Text;
             var plain = GUI.Drawn.Where(d => d.Kind == "Button").GroupBy(d => d.Style).OrderByDescending(g => g.Count()).First().Key;
             return c.Style == plain ? $"[{c.Text}]" : $"[*{c.Text}*]";
         }

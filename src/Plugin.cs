@@ -198,6 +198,7 @@ namespace ChestTerminal
             SeneaL.AddSetting(Radius, () => Loc.T("set_radius"), () => Loc.T("set_radius_tip"));
             SeneaL.AddSetting(Columns, () => Loc.T("set_columns"), () => Loc.T("set_columns_tip"));
             SeneaL.AddSetting(MergeStacks, () => Loc.T("set_merge"), () => Loc.T("set_merge_tip"));
+            SeneaL.AddSetting(Sort, () => Loc.T("set_sort"), () => Loc.T("set_sort_tip"));
             SeneaL.AddSetting(IncludeCartsAndShips, () => Loc.T("set_carts"), () => Loc.T("set_carts_tip"));
             SeneaL.AddSetting(ShowRadius, () => Loc.T("set_ring"), () => Loc.T("set_ring_tip"));
             SeneaL.AddSetting(ModInTooltip, () => Loc.T("set_modtip"), () => Loc.T("set_modtip_tip"));

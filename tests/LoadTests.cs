@@ -24,7 +24,7 @@ namespace Tests
         [Fact]
         public void SettingsAreReadWithinTheirRangeAndTheOldRecipeMovesOn()
         {
-            var text = System.IO.File.ReadAllText(_world.ConfigFile);
+            var text = _world.LoadedConfig;
             Assert.Contains("Radius = 100", text);
             Assert.Contains("Recipe = Wood:20,Resin:4", text);
         }

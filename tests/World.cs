@@ -19,15 +19,17 @@ namespace Tests
         public static World Get() => Shared.Value;
 
         public Host Host { get; }
-        public string ConfigFile { get; }
+        /// <summary>The config file as the plugin left it after loading.</summary>
+        public string LoadedConfig { get; }
 
         private World()
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "chestterminal-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Paths.ConfigPath);
-            ConfigFile = Path.Combine(Paths.ConfigPath, "pellatia.ChestTerminal.cfg");
-            File.WriteAllText(ConfigFile, "[General]\nRadius = 500\n\n[Piece]\nRecipe = FineWood:10,Bronze:2,SurtlingCore:1\n");
+            var file = Path.Combine(Paths.ConfigPath, "pellatia.ChestTerminal.cfg");
+            File.WriteAllText(file, "[General]\nRadius = 500\n\n[Piece]\nRecipe = FineWood:10,Bronze:2,SurtlingCore:1\n");
             Host = new Host(new string[0]);
+            LoadedConfig = File.ReadAllText(file);
         }
 
         /// <summary>An empty world: no chests, terminals, ghost or ground items, an empty backpack,
