@@ -472,6 +472,7 @@ namespace Example
 
         private void SeneaLBar(SearchBox box)
         {
+            Say($"  grid at y {((RectTransform)Gui.m_containerGrid.transform.parent).anchoredPosition.y:0.#}");
             Say($"  bar: {{{box.Text}}}{(box.Text.Length == 0 ? " " + box.Placeholder : "")}");
             foreach (var bar in ChipBar.In(Gui.m_container))
                 Say("  bar: " + string.Join("  ", bar.Labels.Select((l, i) => !bar.Visible(i) ? null : i == bar.On ? $"[*{l}*]" : $"[{l}]")
