@@ -69,6 +69,7 @@ namespace Example
             Weapon("Bow", "$item_bow", "Crude bow", ItemType.Bow, Skills.SkillType.Bows),
             Weapon("CrossbowArbalest", "$item_crossbow_arbalest", "Arbalest", ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows),
             Weapon("StaffFireball", "$item_stafffireball", "Staff of embers", ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic),
+            Weapon("Snowball", "$item_snowball", "Snowball", ItemType.OneHandedWeapon, Skills.SkillType.None),
             Weapon("PickaxeAntler", "$item_pickaxe_antler", "Antler pickaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
             I("HelmetBronze", "$item_helmet_bronze", "Bronze helmet", ItemType.Helmet),
             I("ArmorBronzeChest", "$item_chest_bronze", "Bronze plate cuirass", ItemType.Chest),

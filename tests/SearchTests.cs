@@ -4,13 +4,8 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("world")]
-    public class SearchTests
+    public class SearchTests : InWorld
     {
-        private readonly Host _host = World.Get().Fresh();
-
-        private string Run(string commands) => string.Concat(commands.Split(';').Select(_host.Run));
-
         private string[] Window() => WindowTests.Window(_host).Select(s => s.Split(' ')[0]).ToArray();
 
         /// <summary>The bar's rows as the host prints them.</summary>

@@ -4,13 +4,8 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("world")]
-    public class ToolTests
+    public class ToolTests : InWorld
     {
-        private readonly Host _host = World.Get().Fresh();
-
-        private string Run(string commands) => string.Concat(commands.Split(';').Select(_host.Run));
-
         private string SortInConfig() => System.IO.File.ReadAllLines(_host.Plugin.Config.ConfigFilePath).Single(l => l.StartsWith("Sort = "));
 
         [Fact]

@@ -5,23 +5,15 @@ using Xunit;
 
 namespace Tests
 {
-    [Collection("world")]
-    public class WindowTests
+    public class WindowTests : InWorld
     {
-        private readonly Host _host = World.Get().Fresh();
-
         /// <summary>The slots of the open chest window, e.g. "Wood 90", in grid order.</summary>
-        public static string[] Window(Host host) => InventoryGui.instance.m_currentContainer.GetInventory().GetAllItems()
+        public static string[] Window(Host host) => host.Gui.m_currentContainer.GetInventory().GetAllItems()
             .OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(Text).ToArray();
 
         public static string[] Items(Inventory inv) => inv.GetAllItems().Select(Text).ToArray();
 
         private static string Text(ItemDrop.ItemData i) => $"{i.m_dropPrefab.name} {i.m_stack}";
-
-        private void Run(string commands)
-        {
-            foreach (var c in commands.Split(';')) _host.Run(c);
-        }
 
         [Fact]
         public void OpeningShowsEveryReachableChestAsOneWindow()

@@ -73,10 +73,21 @@ namespace Tests
             var output = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(120_000), "the example host did not finish");
             Assert.Equal("", error.Result);
+            Directory.Delete(dir, true);
             return output;
         }
     }
 
     [CollectionDefinition("world")]
     public class WorldCollection { }
+
+    /// <summary>A test in the shared world, which it finds empty.</summary>
+    [Collection("world")]
+    public abstract class InWorld
+    {
+        protected readonly Host _host = World.Get().Fresh();
+
+        /// <summary>Runs commands separated by ';' and returns all they printed.</summary>
+        protected string Run(string commands) => string.Concat(commands.Split(';').Select(_host.Run));
+    }
 }

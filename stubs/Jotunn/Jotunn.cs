@@ -38,7 +38,6 @@ namespace Jotunn.Utils
 
     public interface IModPrefab
     {
-        GameObject Prefab { get; }
         BepInPlugin SourceMod { get; }
     }
 
@@ -47,7 +46,6 @@ namespace Jotunn.Utils
     {
         private class ModPrefab : IModPrefab
         {
-            public GameObject Prefab { get; set; }
             public BepInPlugin SourceMod { get; set; }
         }
 
@@ -60,7 +58,7 @@ namespace Jotunn.Utils
 
         internal static void Added(GameObject prefab, BepInPlugin mod)
         {
-            if (s_enabled && prefab && mod != null) s_prefabs[prefab.name] = new ModPrefab { Prefab = prefab, SourceMod = mod };
+            if (s_enabled && prefab && mod != null) s_prefabs[prefab.name] = new ModPrefab { SourceMod = mod };
         }
     }
 }
@@ -100,13 +98,12 @@ namespace Jotunn.Entities
     public class CustomPiece
     {
         public GameObject PiecePrefab { get; }
-        public bool FixReference { get; }
         public PieceConfig Config { get; }
 
+        /// <summary>The prefab's references to vanilla assets are already real here, so there is nothing to fix.</summary>
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            FixReference = fixReference;
             Config = pieceConfig;
         }
     }

@@ -16,7 +16,6 @@ namespace SeneaLUI.Components
         public RectTransform Root { get; }
         public bool Focused { get; set; }
         public string Placeholder { get; private set; } = "";
-        public float Width { get; private set; }
         public event Action<string> Changed;
 
         public SearchBox(RectTransform panel, string name, float width, string icon)
@@ -36,11 +35,7 @@ namespace SeneaLUI.Components
 
         public void SetPlaceholder(string text) => Placeholder = text;
 
-        public void SetWidth(float width)
-        {
-            Width = width;
-            Root.sizeDelta = new Vector2(width, 32f);
-        }
+        public void SetWidth(float width) => Root.sizeDelta = new Vector2(width, 32f);
 
         /// <summary>The boxes shown in a panel.</summary>
         public static IEnumerable<SearchBox> In(Transform panel) => Live.Where(b => b.Root && b.Root.parent == panel);

@@ -19,7 +19,6 @@ namespace UnityEngine
         /// <summary>Runs one frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             var live = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.m_awoken).ToList();
@@ -71,7 +70,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Screen
@@ -82,8 +80,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 }

@@ -83,7 +83,6 @@ namespace UnityEngine
         public Rect Rect;
         public string Text;
         public GUIStyle Style;
-        public override string ToString() => $"{Kind} '{Text}' at ({Rect.x:0}, {Rect.y:0})";
     }
 
     public static class GUI

@@ -37,7 +37,6 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string property) => m_shader.m_properties.Contains(property);
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         public void SetColor(string property, Color value) => m_colors[property] = value;
         public Color GetColor(string property) => m_colors.TryGetValue(property, out var c) ? c : default;
     }
@@ -63,10 +62,7 @@ namespace UnityEngine
         public Vector3 size = Vector3.one;
     }
 
-    public class SphereCollider : Collider
-    {
-        public float radius = 0.5f;
-    }
+    public class SphereCollider : Collider { }
 
     public class Light : Behaviour
     {
@@ -93,29 +89,22 @@ namespace UnityEngine
     {
         private readonly Color[] m_pixels;
         public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true)
         {
             this.width = width;
-            this.height = height;
             m_pixels = new Color[width * height];
         }
 
         public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         /// <summary>Nothing to upload: the pixels are read straight from memory.</summary>
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public class Font : Object

@@ -8,22 +8,15 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class InventoryGrid : MonoBehaviour
-{
-    public Inventory m_inventory;
-}
+public class InventoryGrid : MonoBehaviour { }
 
 public class SplitDialog : MonoBehaviour
 {
-    public ItemDrop.ItemData m_item;
-    public Inventory m_from;
     public int m_maxValue;
     public int m_value;
 
     public void Show(ItemDrop.ItemData item, Inventory from)
     {
-        m_item = item;
-        m_from = from;
         m_maxValue = item.m_stack;
         m_value = Math.Max(1, item.m_stack / 2);
         gameObject.SetActive(true);
@@ -83,7 +76,6 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container)
     {
         m_currentContainer = container;
-        m_containerGrid.m_inventory = container.GetInventory();
         m_container.gameObject.SetActive(true);
         m_visible = true;
     }
@@ -95,7 +87,6 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 0);
         m_splitDialog.gameObject.SetActive(false);
         m_currentContainer = null;
-        m_containerGrid.m_inventory = null;
         m_container.gameObject.SetActive(false);
         m_visible = false;
     }
@@ -136,7 +127,7 @@ public static class ZInput
 {
     private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        { "Use", KeyCode.E }, { "Inventory", KeyCode.Tab }, { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl },
+        { "Use", KeyCode.E }, { "Inventory", KeyCode.Tab },
     };
     private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>(), s_held = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
 

@@ -138,13 +138,12 @@ public class PrivateArea : MonoBehaviour
 {
     public float m_radius = 32f;
     public long m_creator;
-    public bool m_enabled = true;
 
-    /// <summary>False inside an enabled ward of another player.</summary>
+    /// <summary>False inside a ward of another player.</summary>
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long me = Game.instance.GetPlayerProfile().GetPlayerID();
-        return !FindObjectsOfType<PrivateArea>().Any(a => a.m_enabled && a.m_creator != me
+        return !FindObjectsOfType<PrivateArea>().Any(a => a.m_creator != me
             && (a.transform.position - point).magnitude <= a.m_radius + radius);
     }
 }
