@@ -172,7 +172,7 @@ namespace Example
             try { seconds = Command(args[0], args.Skip(1).ToArray()); }
             catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
             {
-                Say($"usage: {line} ({e.Message})");
+                Say($"can't do '{line}': {e.Message}");
             }
             Frames(seconds);
             return Flush();
@@ -201,9 +201,11 @@ namespace Example
 
         private Inventory Backpack => Player.GetInventory();
         private Inventory Window => InventoryGui.IsVisible() ? Gui.m_currentContainer.GetInventory() : null;
+        private Inventory OpenWindow => Window ?? throw new ArgumentException("no chest window open");
 
-        private Container Nearest(IEnumerable<Container> list) => list.Where(c => c)
-            .OrderBy(c => (c.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
+        private Container NearestTerminal => Terminals.Where(c => c)
+            .OrderBy(c => (c.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault()
+            ?? throw new ArgumentException("no terminal built");
 
         private float Command(string cmd, string[] a)
         {
@@ -246,10 +248,10 @@ namespace Example
                     Say(Highlighted());
                     return 0f;
                 case "give": Give(Backpack, a); break;
-                case "stash": Give(Nearest(Terminals).GetInventory(), a); break;
+                case "stash": Give(NearestTerminal.GetInventory(), a); break;
                 case "look":
                 {
-                    var t = Nearest(Terminals);
+                    var t = NearestTerminal;
                     Say(Plain(t.GetHoverText()));
                     Say("circle: " + Circle(t.gameObject));
                     Say(Highlighted());
@@ -257,7 +259,7 @@ namespace Example
                 }
                 case "use":
                 {
-                    Nearest(Terminals).Interact(Player, false, false);
+                    NearestTerminal.Interact(Player, false, false);
                     // The player waits for the window and its search bar to show.
                     for (int i = 0; i < 30 && (i < 10 || Window != null && !BarShown()); i++) Engine.Frame(0.1f);
                     return 0f;
@@ -298,7 +300,7 @@ namespace Example
                 case "take":
                 {
                     var item = Slot(a);
-                    Gui.SetupDragItem(item, Window, a.Length > 2 ? Int(a[2]) : item.m_stack);
+                    Gui.SetupDragItem(item, OpenWindow, a.Length > 2 ? Int(a[2]) : item.m_stack);
                     var to = Backpack.FindEmptySlot(true);
                     int before = Count(Backpack, item);
                     Backpack.MoveItemToThis(Gui.m_dragInventory, Gui.m_dragItem, Gui.m_dragAmount, to.x, to.y);
@@ -306,32 +308,31 @@ namespace Example
                     Say($"took {Count(Backpack, item) - before} {Name(item)}");
                     break;
                 }
-                case "quick": Backpack.MoveItemToThis(Window, Slot(a)); break;
-                case "takeall": Backpack.MoveAll(Window); break;
+                case "quick": Backpack.MoveItemToThis(OpenWindow, Slot(a)); break;
+                case "takeall": Backpack.MoveAll(OpenWindow); break;
                 case "split":
                 {
-                    Gui.ShowSplitDialog(Slot(a), Window);
+                    Gui.ShowSplitDialog(Slot(a), OpenWindow);
                     Say($"split dialog: 1 to {Gui.m_splitDialog.m_maxValue}, at {Gui.m_splitDialog.m_value}");
                     break;
                 }
                 case "drop":
                 {
                     var item = Slot(a);
-                    Player.DropItem(Window, item, a.Length > 2 ? Int(a[2]) : item.m_stack);
+                    Player.DropItem(OpenWindow, item, a.Length > 2 ? Int(a[2]) : item.m_stack);
                     break;
                 }
                 case "put":
                 {
-                    var item = Backpack.GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == a[0]);
-                    var window = Window;
-                    if (item == null || window == null) { Say(item == null ? $"no {a[0]} in the backpack" : "no chest window open"); break; }
+                    var item = InBackpack(a[0]);
+                    var window = OpenWindow;
                     var to = window.FindEmptySlot(true);
                     window.MoveItemToThis(Backpack, item, a.Length > 1 ? Int(a[1]) : item.m_stack, to.x, to.y);
                     break;
                 }
                 case "tooltip":
                 {
-                    var item = Make(a[0]);
+                    var item = Make(a[0]) ?? throw new ArgumentException($"unknown item '{a[0]}'");
                     Say(Plain(ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, item.m_worldLevel, -1, false)));
                     break;
                 }
@@ -360,18 +361,19 @@ namespace Example
                     foreach (var s in SeneaL.API.ModSettings.All)
                         Say($"{s.ModName}: {s.Label()} = {s.Entry.GetSerializedValue()} ({s.Tip()})");
                     break;
-                case "equip":
-                    Backpack.GetAllItems().First(i => i.m_dropPrefab.name == a[0]).m_equipped = true;
-                    break;
+                case "equip": InBackpack(a[0]).m_equipped = true; break;
                 default: Say($"unknown command '{cmd}'"); break;
             }
             return 1f;
         }
 
-        private Container Chest(string number) => Chests[Int(number) - 1];
+        private Container Chest(string number) => Chests[Int(number) - 1] is Container c && c ? c : throw new ArgumentException($"chest {number} is destroyed");
 
         private ItemDrop.ItemData Slot(string[] a) =>
-            Window?.GetItemAt(Int(a[0]), Int(a[1])) ?? throw new ArgumentException($"no item at ({a[0]}, {a[1]})");
+            OpenWindow.GetItemAt(Int(a[0]), Int(a[1])) ?? throw new ArgumentException($"no item at ({a[0]}, {a[1]})");
+
+        private ItemDrop.ItemData InBackpack(string prefab) =>
+            Backpack.GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefab) ?? throw new ArgumentException($"no {prefab} in the backpack");
 
         private static int Count(Inventory inv, ItemDrop.ItemData like) =>
             inv.GetAllItems().Where(i => i.m_shared.m_name == like.m_shared.m_name).Sum(i => i.m_stack);

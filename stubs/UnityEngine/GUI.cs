@@ -101,9 +101,9 @@ namespace UnityEngine
         public static IReadOnlyList<GUIControl> Drawn { get; private set; } = new List<GUIControl>();
 
         /// <summary>Queues a click on the centre of the first control of the last pass that shows this text.</summary>
-        public static bool Click(string text, string kind = "Button")
+        public static bool Click(string text)
         {
-            var c = Drawn.FirstOrDefault(d => d.Kind == kind && d.Text == text);
+            var c = Drawn.FirstOrDefault(d => d.Kind == "Button" && d.Text == text);
             if (c == null) return false;
             s_input.Enqueue(new Event { type = EventType.MouseDown, mousePosition = c.Rect.center });
             return true;

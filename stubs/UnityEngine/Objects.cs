@@ -95,6 +95,7 @@ namespace UnityEngine
                 }
         }
 
+        /// <summary>At once here, not at the end of the frame.</summary>
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj)
