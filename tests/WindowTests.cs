@@ -37,15 +37,19 @@ namespace Tests
         [Fact]
         public void AMergedSlotGivesAtMostOneStackAtATime()
         {
-            Run("chest piece_chest_wood 3 0 Wood*50;chest piece_chest_wood -3 0 Wood*50 Wood*20;build 0 2;use");
+            Run("chest piece_chest_wood 3 0 Wood*50;chest piece_chest_wood -3 0 Wood*100 Wood*20;build 0 2;use");
+            var view = _host.Gui.m_currentContainer.GetInventory();
+            var merged = view.GetItemAt(0, 0);
             Assert.Contains("split dialog: 1 to 50", _host.Run("split 0 0"));
-            Run("quick 0 0");
-            Assert.Equal(new[] { "Wood 50" }, Items(_host.Player.GetInventory()));
+            _host.Gui.SetupDragItem(merged, view, merged.m_stack);
+            Assert.Equal(50, _host.Gui.m_dragAmount);
             Run("drop 0 0");
             Assert.Equal(new[] { 50 }, Object.FindObjectsOfType<ItemDrop>().Select(d => d.m_itemData.m_stack));
+            Assert.True(_host.Player.GetInventory().MoveItemToThis(view, merged, merged.m_stack, 7, 3));
+            Run("quick 0 0");
+            Assert.Equal(new[] { "Wood 50", "Wood 50" }, Items(_host.Player.GetInventory()));
             Run("close;use;takeall");
-            // The rest leaves in stacks of at most the stack size.
-            Assert.Equal(new[] { "Wood 50", "Wood 20" }, Items(_host.Player.GetInventory()));
+            Assert.Equal(new[] { "Wood 50", "Wood 50", "Wood 20" }, Items(_host.Player.GetInventory()));
             Assert.All(_host.Chests, c => Assert.Empty(c.GetInventory().GetAllItems()));
         }
 
