@@ -452,8 +452,12 @@ namespace Example
                 var box = SearchBox.In(Gui.m_container).FirstOrDefault();
                 if (box != null) SeneaLBar(box);
                 else
+                {
+                    // The selected tab or chip is drawn in a style of its own, unlike the plain buttons.
+                    var plain = GUI.Drawn.Where(d => d.Kind == "Button").GroupBy(d => d.Style).OrderByDescending(g => g.Count()).FirstOrDefault()?.Key;
                     foreach (var row in GUI.Drawn.Where(c => c.Kind != "Box").GroupBy(c => Mathf.RoundToInt(c.Rect.y)).OrderBy(g => g.Key))
-                        Say("  bar: " + string.Join("  ", row.OrderBy(c => c.Rect.x).Select(Control)));
+                        Say("  bar: " + string.Join("  ", row.OrderBy(c => c.Rect.x).Select(c => Control(c, plain))));
+                }
             }
             var messages = MessageHud.instance.m_messages;
             foreach (var m in messages.Skip(_messagesShown)) Say("message: " + m);
@@ -463,12 +467,10 @@ namespace Example
         private static string RarityOf(ItemDrop.ItemData i) =>
             i.m_customData.Count > 0 ? " (" + string.Join(", ", i.m_customData.Values.Distinct()) + ")" : "";
 
-        /// <summary>The selected tab or chip is drawn in a style of its own, unlike the plain buttons.</summary>
-        private static string Control(GUIControl c)
+        private static string Control(GUIControl c, GUIStyle plain)
         {
             if (c.Kind == "TextField") return "{" + c.Text + "}";
             if (c.Kind != "Button") return c.Text;
-            var plain = GUI.Drawn.Where(d => d.Kind == "Button").GroupBy(d => d.Style).OrderByDescending(g => g.Count()).First().Key;
             return c.Style == plain ? $"[{c.Text}]" : $"[*{c.Text}*]";
         }
 
