@@ -236,7 +236,7 @@ namespace ChestTerminal
                 case Category.Magic:
                     return Rarity.Of(item);
                 case Category.Materials:
-                    if (Has(t, "ore", "scrap", "copper", "tin", "bronze", "iron", "silver", "blackmetal", "flametal", "metal")) return 0;
+                    if (!Has(t, "chitin", "leather") && Has(t, "ore", "scrap", "copper", "tin", "bronze", "iron", "silver", "blackmetal", "flametal", "metal")) return 0;
                     if (Has(t, "wood", "log", "bark")) return 1;
                     if (Has(t, "stone", "flint", "obsidian", "crystal", "coal", "marble", "grausten", "amber", "ruby")) return 2;
                     if (Has(t, "hide", "leather", "pelt", "scale", "chitin", "feather", "bone", "claw", "fang", "tooth",
