@@ -114,7 +114,7 @@ namespace ChestTerminal
             _panelBar = null;
 
             // Chests destroyed meanwhile fail the Unity null check and are skipped.
-            foreach (var c in _chests) if (c) if (c.GetInventory() is Inventory cci) cci.m_onChanged -= OnRealChanged;
+            foreach (var c in _chests) if (c) if (c.GetInventory() is Inventory inv) inv.m_onChanged -= OnRealChanged;
             _chests.Clear();
 
             // Never leave the copies inside the terminal chest.
@@ -506,8 +506,8 @@ namespace ChestTerminal
                         // removal and serves as the template for refilling.
                         if (!samples.ContainsKey(key)) samples[key] = Copy(it, 1);
                         if (!origins.TryGetValue(key, out var spread)) origins[key] = spread = new Dictionary<Container, int>();
-                        spread.TryGetValue(c, out var iu);
-                        spread[c] = iu + it.m_stack;
+                        spread.TryGetValue(c, out var held);
+                        spread[c] = held + it.m_stack;
                         moved++;
                         // Removing straight from m_inventory raises no change event. The chests
                         // are notified all together once refilling is done.
@@ -515,15 +515,15 @@ namespace ChestTerminal
                     }
                 }
 
-                var look = 0;
+                var needed = 0;
                 // The largest totals are placed first, so they get first pick of the free space.
                 foreach (var kv in counts.OrderByDescending(kv => kv.Value))
                 {
                     var sample = samples[kv.Key];
                     var spread = origins[kv.Key];
                     var max = Mathf.Max(1, sample.m_shared.m_maxStackSize);
-                    // look is the fewest stacks the item needs. 250 with a max of 100 needs 3.
-                    look += (kv.Value + max - 1) / max;
+                    // needed is the fewest stacks the item needs. 250 with a max of 100 needs 3.
+                    needed += (kv.Value + max - 1) / max;
                     // The chest that held most of it first, then chest-like ones, then the emptiest.
                     var targets = chests.OrderByDescending(c => spread.TryGetValue(c, out var n) ? n : 0)
                                         .ThenByDescending(Catalog.ChestLike).ThenByDescending(c => c.GetInventory().GetEmptySlots());
@@ -554,7 +554,7 @@ namespace ChestTerminal
 
                 // Stacks pulled minus stacks needed. Five partial stacks totalling 250 with a max
                 // of 100 give 5 − 3 = 2 merged.
-                var merged = moved - look;
+                var merged = moved - needed;
                 Message(merged > 0 ? string.Format(Loc.T("tidied"), merged) : Loc.T("tidy_none"));
             }
             finally { _syncing = false; }
@@ -631,10 +631,10 @@ namespace ChestTerminal
                     {
                         Recent[key] = Time.unscaledTime;
                         var sample = currentSample[key];
-                        var added = AddToChests(sample, after - before);
-                        // AddToChests returns the amount that did not fit, so this is the
-                        // leftover. It is taken back out of the view and handed to the player.
-                        if (added > 0) ReturnToPlayer(sample, added);
+                        var leftover = AddToChests(sample, after - before);
+                        // AddToChests returns the amount that did not fit. It is taken back out
+                        // of the view and handed to the player.
+                        if (leftover > 0) ReturnToPlayer(sample, leftover);
                     }
                 }
 
