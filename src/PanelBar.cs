@@ -135,11 +135,11 @@ namespace ChestTerminal
                 var bar = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_sub_" + pair.Key, new string[pair.Value.Length + 1], onSub);
                 var root = SeneaL.Get(bar, "Root") as RectTransform;
                 if (!root) continue;
-                var show2 = new bool[pair.Value.Length + 1];
-                SeneaL.Set(bar, "Show", show2);
+                var subShow = new bool[pair.Value.Length + 1];
+                SeneaL.Set(bar, "Show", subShow);
                 // Hidden until Tick shows the bar of the current category.
                 root.gameObject.SetActive(false);
-                subBars[pair.Key] = new SubBar { Chips = bar, Root = root, Keys = pair.Value, Show = show2 };
+                subBars[pair.Key] = new SubBar { Chips = bar, Root = root, Keys = pair.Value, Show = subShow };
             }
 
             return new PanelBar(panel, gridHost, panel.Find("gridbar") as RectTransform, search, chips, searchRoot, chipsRoot, subBars, tools, status);

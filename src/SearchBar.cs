@@ -18,7 +18,7 @@ namespace ChestTerminal
         {
             public string Search;
             public Category Category;
-            public int Sub;          // -1 - no sub-category; 0 - all; 1.. - a concrete one
+            public int Sub;          // -1 - all sub-categories; 0.. - the index of one in Catalog.Subs
             public int Tool;         // -1 - no click; the index of the tool button
             public bool Focused;
         }
@@ -63,14 +63,14 @@ namespace ChestTerminal
 
             // Placed from the container's own screen rectangle, not a global constant: then "+-" (ResolutionScale) doesn't pull
             // the panel - and the slots with their clicks - out of the place.
-            var r2 = Place(scale, sw, (hasSub ? 126f : 92f) + 26f);
+            var barRect = Place(scale, sw, (hasSub ? 126f : 92f) + 26f);
 
-            var e0 = Event.current;
+            var ev = Event.current;
             // A mouse press anywhere outside the bar releases the field.
-            if (e0.type == EventType.MouseDown && !r2.Contains(e0.mousePosition)) GUI.FocusControl(null);
+            if (ev.type == EventType.MouseDown && !barRect.Contains(ev.mousePosition)) GUI.FocusControl(null);
 
-            GUI.Box(r2, GUIContent.none, _panel);
-            GUI.BeginGroup(r2);
+            GUI.Box(barRect, GUIContent.none, _panel);
+            GUI.BeginGroup(barRect);
 
             var fieldRect = new Rect(12f, 10f, 420f, 32f);
             // Read before the field is drawn, so Esc or Enter is consumed before TextField can act
@@ -78,11 +78,11 @@ namespace ChestTerminal
             bool focused = GUI.GetNameOfFocusedControl() == SearchControl;
 
             // Esc or Enter removes the cursor from the field and consumes the key
-            if (focused && e0.type == EventType.KeyDown &&
-                (e0.keyCode == KeyCode.Escape || e0.keyCode == KeyCode.Return || e0.keyCode == KeyCode.KeypadEnter))
+            if (focused && ev.type == EventType.KeyDown &&
+                (ev.keyCode == KeyCode.Escape || ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter))
             {
                 GUI.FocusControl(null);
-                e0.Use();
+                ev.Use();
                 focused = false;
             }
 

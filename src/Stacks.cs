@@ -165,12 +165,12 @@ internal static class SplitPatch
 
         // Alt flag is passed on so the dialog's whole-stack shortcut still works.
         bool whole = ZInput.GetKey(KeyCode.LeftAlt, true) || ZInput.GetKey(KeyCode.RightAlt, true);
-        var m_splitDialog = AccessTools.Field(typeof(InventoryGui), "m_splitDialog")?.GetValue(__instance);
-        var update = m_splitDialog == null ? null
-            : AccessTools.Method(m_splitDialog.GetType(), "UpdateLimits", new[] { typeof(int), typeof(bool) });
+        var dialog = AccessTools.Field(typeof(InventoryGui), "m_splitDialog")?.GetValue(__instance);
+        var update = dialog == null ? null
+            : AccessTools.Method(dialog.GetType(), "UpdateLimits", new[] { typeof(int), typeof(bool) });
         // Without the dialog field or method the dialog keeps the game's limits.
         if (update == null) return;
-        update.Invoke(m_splitDialog, new object[] { item.m_shared.m_maxStackSize, whole });
+        update.Invoke(dialog, new object[] { item.m_shared.m_maxStackSize, whole });
     }
 }
 
