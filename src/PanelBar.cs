@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -48,7 +50,7 @@ namespace ChestTerminal
         private readonly object _search, _chips;
         private readonly RectTransform _searchRoot, _chipsRoot;
         private readonly PropertyInfo _focused;
-        private readonly System.Collections.Generic.Dictionary<Category, SubBar> _subBars;
+        private readonly Dictionary<Category, SubBar> _subBars;
         private readonly object _tools;
         private readonly RectTransform _toolsRoot;
         private readonly object _status;
@@ -75,7 +77,7 @@ namespace ChestTerminal
         private int _catOn = -1;
 
         private PanelBar(RectTransform panel, RectTransform gridHost, RectTransform gridBar,
-                         object search, object chips, RectTransform searchRoot, RectTransform chipsRoot, System.Collections.Generic.Dictionary<Category, SubBar> subBars, object tools, object status)
+                         object search, object chips, RectTransform searchRoot, RectTransform chipsRoot, Dictionary<Category, SubBar> subBars, object tools, object status)
         {
             _tools = tools; _toolsRoot = SeneaL.Get(tools, "Root") as RectTransform; _status = status; _statusRoot = SeneaL.Get(status, "Root") as RectTransform;
             _subBars = subBars;
@@ -110,7 +112,7 @@ namespace ChestTerminal
             // Constructor arguments are matched by position. A signature mismatch throws
             // MissingMethodException.
             var search = Activator.CreateInstance(SeneaL.SearchBox, panel, "terminal_search", 300f, "search");
-            var chips = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_cats", CategoryIcons, (Action<int>)onCategory);
+            var chips = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_cats", CategoryIcons, onCategory);
             var searchRoot = SeneaL.Get(search, "Root") as RectTransform;
             var chipsRoot = SeneaL.Get(chips, "Root") as RectTransform;
             // The tools and status roots are not required here; Tick checks them each frame.
@@ -124,11 +126,11 @@ namespace ChestTerminal
             for (int i = 0; i < show.Length; i++) show[i] = i != (int)Category.Magic || Rarity.Available;
             SeneaL.Set(chips, "Show", show);
 
-            var tools = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_tools", ToolIcons, (Action<int>)onTool);
+            var tools = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_tools", ToolIcons, onTool);
             // A one-chip bar with a no-op callback, used as a text label.
             var status = Activator.CreateInstance(SeneaL.ChipBar, panel, "terminal_status", new string[1], (Action<int>)(_ => { }));
 
-            var subBars = new System.Collections.Generic.Dictionary<Category, SubBar>();
+            var subBars = new Dictionary<Category, SubBar>();
             foreach (var pair in Catalog.Subs)
             {
                 // One extra slot at index 0 for "All", so sub i sits at chip i + 1.
@@ -180,8 +182,8 @@ namespace ChestTerminal
             var searchY = gridY + SearchH + Gap;
             Place(_chipsRoot, Pad, searchY);
 
-            // 40 is the search row (32 + 8 gap), then the chips, then a 14 margin.
-            float extra = 40f + ChipsHeight(_chips) + 14f;
+            // The search row and its gap, then the chips, then a 14 margin.
+            float extra = SearchH + Gap + ChipsHeight(_chips) + 14f;
 
             // one bar per category - and only the one being shown
             foreach (var pair in _subBars)
@@ -207,7 +209,7 @@ namespace ChestTerminal
                     {
                         // rebuild the labels only when the width, the language, the selection or the visible chips change
                         var key = width.ToString("0") + "|" + lang + "|" + sub + "|" +
-                                  string.Join("", System.Linq.Enumerable.Select(bar.Show, b => b ? "1" : "0"));
+                                  string.Join("", bar.Show.Select(b => b ? "1" : "0"));
                         if (key != bar.Sig)
                         {
                             bar.Sig = key;
@@ -248,11 +250,10 @@ namespace ChestTerminal
             {
                 // under the section: the status to the right of the tools, or under them if it won't fit
                 float ty = gridY + extra - 14f + Gap;
-                float wt = 0, ws = 0;
                 // 0 when Width is missing or not a float. The status then sits 12 right of the
                 // left pad.
-                var twd = SeneaL.Get(_tools, "Width"); wt = twd is float ? (float)twd : 0;
-                var swd = SeneaL.Get(_status, "Width"); ws = swd is float ? (float)swd : 0;
+                float wt = SeneaL.Get(_tools, "Width") is float tw ? tw : 0;
+                float ws = SeneaL.Get(_status, "Width") is float sw ? sw : 0;
                 Place(_toolsRoot, Pad, ty);
                 extra += Gap + ChipsHeight(_tools);
                 // With width 556, tools 300 and status 200, 512 fits, so the status sits beside

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace ChestTerminal
@@ -39,8 +40,8 @@ namespace ChestTerminal
             EnsureStyles();
             var r = new Result { Search = search, Category = category, Sub = sub, Tool = -1 };
 
-            var categories = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Categories,
-                c => c != Category.Magic || Rarity.Available));      // the Magic tab appears only together with the effects
+            var categories = Categories.Where(
+                c => c != Category.Magic || Rarity.Available).ToArray();      // the Magic tab appears only together with the effects
 
             // A category without sub-categories leaves list null, so shown stays 0.
             Catalog.Subs.TryGetValue(category, out var list);
